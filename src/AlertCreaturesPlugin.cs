@@ -17,6 +17,10 @@ using HarmonyLib;
 
 namespace AlertCreatures
 {
+    /// <summary>
+    /// Loads before both optional mods when they are present, but runs without them; each is only
+    /// looked up or reached after checking it is installed.
+    /// </summary>
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency(ConfigSyncGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(GhettoNetworkGuid, BepInDependency.DependencyFlags.SoftDependency)]
@@ -97,6 +101,8 @@ namespace AlertCreatures
             Log = Logger;
 
             // ConditionalConfigSync is optional; without it the mod simply runs without syncing.
+            // Checked before any ConfigSyncCompat call, since that class references
+            // ConditionalConfigSync and must not be reached when the mod is absent.
             configSyncAvailable = Chainloader.PluginInfos.ContainsKey(ConfigSyncGuid);
 
             if (configSyncAvailable)
@@ -137,6 +143,8 @@ namespace AlertCreatures
                 "Comma-separated creature prefab names that always use the vanilla schedule, whether tamed or wild. "
                 + "Leave empty to exclude nothing.");
 
+            // The set is replaced, not edited in place, so patches reading Excluded mid-update see
+            // either the old or the new set whole.
             // Swapping in a freshly parsed set on each change lets edits apply while the game
             // runs; the next line fills the set for the value loaded now.
             ExcludedCreatures.SettingChanged += delegate { Excluded = ParseNames(ExcludedCreatures.Value); };
@@ -264,15 +272,5 @@ namespace AlertCreatures
 
             return entry;
         }
-    }
-
-    /// <summary>
-    /// Holds one section's three entries; only BindScanSettings builds instances.
-    /// </summary>
-    internal class ScanSettings
-    {
-        internal ConfigEntry<bool> Enabled;
-        internal ConfigEntry<float> PlayerRange;
-        internal ConfigEntry<float> ScanInterval;
     }
 }

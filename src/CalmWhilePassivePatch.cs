@@ -22,6 +22,8 @@ namespace AlertCreatures
                 return;
             }
 
+            // A calm creature still reacts to an enemy inside its alert range; only enemies
+            // further away are hidden from it.
             if (CreatureInfo.IsCalm(monster) && !WithinAlertRange(monster, __result))
             {
                 __result = null;

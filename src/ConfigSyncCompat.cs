@@ -24,6 +24,7 @@ namespace AlertCreatures
             ConfigSync sync = new ConfigSync(guid);
             sync.DisplayName = name;
             sync.CurrentVersion = version;
+            // Clients must run this exact version when the server has the mod.
             sync.MinimumRequiredVersion = version;
             sync.ModRequired = true;
             configSync = sync;
@@ -38,7 +39,7 @@ namespace AlertCreatures
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void AddConfigEntry<T>(ConfigEntry<T> entry)
         {
-            ((ConfigSync) configSync).AddConfigEntry(entry);
+            ((ConfigSync) configSync).AddConfigEntry(entry, ConfigSyncMode.Shared);
         }
     }
 }

@@ -54,6 +54,8 @@ namespace AlertCreatures
             internal float NextPlayerCheck;
 
             // True while the wait the game last chose between target checks was one of the vanilla scan waits.
+            // Starts true so a creature's first update can be shortened before any reset of its
+            // timer has been observed.
             internal bool HoldsScanWait = true;
         }
 
@@ -144,7 +146,7 @@ namespace AlertCreatures
             // most every 0.25 s.
             state.NextPlayerCheck = Time.time + PlayerCheckInterval;
 
-            if (IsPlayerNear(ai.transform.position, settings.PlayerRange.Value))
+            if (PlayerProximity.IsPlayerNear(ai.transform.position, settings.PlayerRange.Value))
             {
                 timer = shortWait;
             }
@@ -186,6 +188,8 @@ namespace AlertCreatures
         /// </summary>
         internal static void Report(Exception error)
         {
+            // Logs only the first failure, so a patch that throws every frame cannot flood the
+            // log.
             if (errorReported)
             {
                 return;
@@ -220,6 +224,8 @@ namespace AlertCreatures
 
         private static void Postfix(AnimalAI __instance, float dt, bool __result, float __state)
         {
+            // A false result from vanilla UpdateAI means the rest of the update was skipped, so
+            // the timer is left alone.
             if (!__result)
             {
                 return;
@@ -227,9 +233,10 @@ namespace AlertCreatures
 
             try
             {
-                // 2 s and 10 s are the vanilla animal waits, used to recognise a freshly set scan
-                // wait.
-                CreatureInfo.AfterUpdate(__instance, ref Timer(__instance), __state, dt, AlertCreaturesPlugin.Animals, 2f, 10f);
+                CreatureInfo.AfterUpdate(
+                    __instance, ref Timer(__instance), __state, dt,
+                    AlertCreaturesPlugin.Animals,
+                    VanillaScanWait.AnimalNear, VanillaScanWait.AnimalFar);
             }
             catch (Exception error)
             {

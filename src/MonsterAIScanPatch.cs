@@ -43,6 +43,7 @@ namespace AlertCreatures
 
         private static void Postfix(MonsterAI __instance, float dt, bool __result, Before __state)
         {
+            // Sleeping monsters keep their vanilla wake-up timing.
             if (!__result || __instance.IsSleeping())
             {
                 return;
@@ -52,8 +53,11 @@ namespace AlertCreatures
             {
                 TargetFocus.Keep(__instance, __state.Target, __state.SinceSensed);
                 // Shares the try block with Keep, so if Keep throws, this call is skipped for that
-                // update too; 2 s and 6 s are the vanilla monster waits.
-                CreatureInfo.AfterUpdate(__instance, ref Timer(__instance), __state.Timer, dt, AlertCreaturesPlugin.Enemies, 2f, 6f);
+                // update too.
+                CreatureInfo.AfterUpdate(
+                    __instance, ref Timer(__instance), __state.Timer, dt,
+                    AlertCreaturesPlugin.Enemies,
+                    VanillaScanWait.MonsterNear, VanillaScanWait.MonsterFar);
             }
             catch (Exception error)
             {

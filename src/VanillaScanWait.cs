@@ -4,6 +4,10 @@
  */
 namespace AlertCreatures
 {
+    /// <summary>
+    /// Waits vanilla sets after a target scan, used to recognise a scan reset. If the game changes
+    /// these values, shortening stops.
+    /// </summary>
     internal static class VanillaScanWait
     {
         // MonsterAI, with a player close.
