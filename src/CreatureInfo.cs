@@ -106,10 +106,10 @@ namespace AlertCreatures
             // If the timer is unchanged, or counted down by exactly this update's dt, the game
             // kept its previous wait. Example: before 0.03, dt 0.05 and after 2 fit neither case,
             // so the game has just set a 2 s wait, which matches vanillaNearWait.
-            bool chosenScan = Mathf.Abs(timer - timerBefore) < TimerTolerance;
+            bool unchanged = Mathf.Abs(timer - timerBefore) < TimerTolerance;
             bool advancedByDelta = Mathf.Abs(timer - (timerBefore - deltaTime)) < TimerTolerance;
 
-            if (!chosenScan && !advancedByDelta)
+            if (!unchanged && !advancedByDelta)
             {
                 // The game set a new wait this update.
                 state.HoldsScanWait = Mathf.Approximately(timer, vanillaNearWait) || Mathf.Approximately(timer, vanillaFarWait);
